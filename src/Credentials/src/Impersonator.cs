@@ -43,11 +43,11 @@ namespace IxmeZo.Mseries.Security
 		
 		public Impersonator(String user, String domain, String password, ref DualToken dualToken, bool authenticateOnly)
 		{
+			this.dualToken = dualToken;
 			platformID = Environment.OSVersion.Platform;
 			version = Environment.OSVersion.Version;
 			if ((platformID == PlatformID.Win32NT) && ((version.Major > 5) || ((version.Major == 5) && (version.Minor > 0))))
 			{
-				this.dualToken = dualToken;
 				WindowsIdentity tempWindowsIdentity = null;
     			bool ret = RevertToSelf();	    
 				if (!ret) 

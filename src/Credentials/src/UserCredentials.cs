@@ -28,6 +28,7 @@ namespace IxmeZo.Mseries.Security
 		private static ICryptoTransform encryptor = symmetricKey.CreateEncryptor(keyBytes, initVectorBytes);
 		private static ICryptoTransform decryptor = symmetricKey.CreateDecryptor(keyBytes, initVectorBytes);
 		
+		[NonSerialized]
 		private Random random;
 		private StringBuilder builder;
 		private Hashtable tokenMap;
