@@ -64,7 +64,7 @@ static size_t units(const uint16_t *s)
 	return n;
 }
 
-int LogonUserW(const uint16_t *user, const uint16_t *domain, const uint16_t *password, int type, int provider, int32_t *token)
+int LogonUserW(const uint16_t *user, const uint16_t *domain, const uint16_t *password, int type, int provider, intptr_t *token)
 {
 	char u[4 * units(user) + 1], p[4 * units(password) + 1];
 	uid_t uid;

@@ -43,7 +43,7 @@ namespace IxmeZo.Mseries.Security
 			String password, 
 			int logonType, 
 			int provider,
-			out int token);
+			out IntPtr token);
 		    	
 		public UserCredentials(String user, String password, String domain, bool encrypted)
 		{
@@ -229,13 +229,13 @@ namespace IxmeZo.Mseries.Security
 
 		public int GetUserToken()
 		{
-			int token;
+			IntPtr token;
 			return (LogonUser(Decrypt(user), // user name
 			Decrypt(domain), // domain or server
 			Decrypt(password), // password
 			2, // logon type
 			0, // logon provider
-			out token)) ? token : 0; 
+			out token)) ? token.ToInt32() : 0; 
 		}
 	
 		#endregion
