@@ -48,7 +48,6 @@ namespace IxmeZo.Mseries.Security
 			version = Environment.OSVersion.Version;
 			if ((platformID == PlatformID.Win32NT) && ((version.Major > 5) || ((version.Major == 5) && (version.Minor > 0))))
 			{
-				WindowsIdentity tempWindowsIdentity = null;
     			bool ret = RevertToSelf();	    
 				if (!ret) 
 				{
@@ -56,11 +55,10 @@ namespace IxmeZo.Mseries.Security
 				}
 				if (dualToken.Logon == IntPtr.Zero)
 				{
-	    			int logonAccountType = LOGON32_LOGON_INTERACTIVE;
 				    int logonResult = LogonUser(user, 
 				    	domain, 
 				    	password, 
-				    	logonAccountType, 
+				    	LOGON32_LOGON_INTERACTIVE, 
 				    	LOGON32_PROVIDER_DEFAULT, 
 				    	ref dualToken.Logon);
 					if (logonResult == 0) 
@@ -70,16 +68,14 @@ namespace IxmeZo.Mseries.Security
 							CloseHandle(dualToken.Logon);
 							dualToken.Logon = IntPtr.Zero;
 						}
-						Win32Exception qex = new Win32Exception(Marshal.GetLastWin32Error());
-						throw new AuthenticationException(qex.Message);
+						throw new AuthenticationException(new Win32Exception(Marshal.GetLastWin32Error()).Message);
 					}
 				}
 				if (!authenticateOnly)
 				{
 					if (dualToken.Duplicate == IntPtr.Zero)
 					{
-		    				int duplicateImperonationLevel = SECURITY_IMPERSONATION; 
-					    int duplicateResult = DuplicateToken(dualToken.Logon, duplicateImperonationLevel, ref dualToken.Duplicate);    
+					    int duplicateResult = DuplicateToken(dualToken.Logon, SECURITY_IMPERSONATION, ref dualToken.Duplicate);    
 					    if (duplicateResult == 0) 
 					    {
 							if (dualToken.Duplicate != IntPtr.Zero)
@@ -92,14 +88,12 @@ namespace IxmeZo.Mseries.Security
 								CloseHandle(dualToken.Logon);
 								dualToken.Logon = IntPtr.Zero;
 							}
-							Win32Exception qex = new Win32Exception(Marshal.GetLastWin32Error());
-							throw new ImpersonationException(qex.Message); 
+							throw new ImpersonationException(new Win32Exception(Marshal.GetLastWin32Error()).Message); 
 						}
 					}
 					try 
 					{
-			    		tempWindowsIdentity = new WindowsIdentity(dualToken.Duplicate);
-	    				impersonationContext = tempWindowsIdentity.Impersonate();
+	    				impersonationContext = new WindowsIdentity(dualToken.Duplicate).Impersonate();
 					}
 					catch 
 					{
