@@ -11,9 +11,9 @@ namespace IxmeZo.Mseries.Security
 	[ClassInterface(ClassInterfaceType.None)]
 	public class Impersonator : IDisposable
 	{
-    	private const int LOGON32_LOGON_INTERACTIVE = 2;
+    	internal const int LOGON32_LOGON_INTERACTIVE = 2;
     	private const int LOGON32_LOGON_SERVICE = 5;
-    	private const int LOGON32_PROVIDER_DEFAULT = 0;
+    	internal const int LOGON32_PROVIDER_DEFAULT = 0;
     	private const int SECURITY_IMPERSONATION = 2;
     	
     	private WindowsImpersonationContext impersonationContext;

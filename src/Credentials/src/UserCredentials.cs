@@ -233,8 +233,8 @@ namespace IxmeZo.Mseries.Security
 			return (LogonUser(Decrypt(user), // user name
 			Decrypt(domain), // domain or server
 			Decrypt(password), // password
-			2, // logon type
-			0, // logon provider
+			Impersonator.LOGON32_LOGON_INTERACTIVE, // logon type
+			Impersonator.LOGON32_PROVIDER_DEFAULT, // logon provider
 			out token)) ? token.ToInt32() : 0; 
 		}
 	
